@@ -594,7 +594,7 @@ public class TransactionLogService
 
     private static string SafeGetString(SqlDataReader reader, string column)
     {
-        try { var o = reader.GetOrdinal(column); return reader.IsDBNull(o) ? "" : reader.GetValue(o)?.ToString() ?? ""; }
+        try { var o = reader.GetOrdinal(column); return reader.IsDBNull(o) ? "" : reader.GetValue(o) is byte[] b ? "0x" + Convert.ToHexString(b) : reader.GetValue(o)?.ToString() ?? ""; }
         catch { return ""; }
     }
     private static int SafeGetInt(SqlDataReader reader, string column)
@@ -1005,7 +1005,7 @@ public class TransactionLogService
     /// non-clustered index ghost deletes. When <paramref name="excludeSystem"/> is <c>true</c>,
     /// the result additionally goes through <see cref="FilterSystemTransactions"/>.
     /// </summary>
-    public static List<LogEntry> StripNoise(IEnumerable<LogEntry> entries, bool excludeSystem)
+    public static List<LogEntry> StripNoise(IEnumerable<LogEntry> entries, bool excludeSystem = true)
     {
         var list = entries as List<LogEntry> ?? entries.ToList();
         StampDdlObjectNames(list);
