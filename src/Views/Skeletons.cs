@@ -3,7 +3,6 @@ using PridaNix.Models;
 using PridaNix.ViewModels;
 namespace PridaNix.Views;
 // SKELETON — to be replaced by XAML windows
-public class LicenseDialog : Window { public bool Licensed { get; private set; } }
 public class MainWindow : Window { public MainWindow(MainViewModel vm) { DataContext = vm; } }
 public class DataChangesPopup : Window { public DataChangesPopup(List<ColumnChange> changes, string info, string hex) { } }
 public class ConnectionDialog : Window
