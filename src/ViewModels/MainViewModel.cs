@@ -2180,9 +2180,22 @@ namespace PridaNix.ViewModels
         private void ToggleMonitoring()
         {
             if (IsMonitoring) StopMonitoring();
+            else StartMonitoring();
         }
 
-        private void StartMonitoring() { }
+        private void StartMonitoring()
+        {
+            var loaded = _allLogEntries.Concat(_allMonitorEntries).ToList();
+            _lastMonitorLsn = loaded.Select(e => e.CurrentLsn).DefaultIfEmpty("").Max(StringComparer.Ordinal) ?? "";
+            _monitorBaseRowId = loaded.Select(e => e.RowId).DefaultIfEmpty(0).Max();
+            var seconds = Math.Max(1, MonitorIntervalSeconds);
+            _monitorTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(seconds) };
+            _monitorTimer.Tick += async (_, _) => await MonitorTickAsync();
+            _monitorTimer.Start();
+            IsMonitoring = true;
+            MonitorStatus = $"Monitoring every {seconds} s — waiting for new entries…";
+            Log("Real-time monitoring started.");
+        }
 
         public void StopMonitoring()
         {
