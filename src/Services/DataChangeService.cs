@@ -7,11 +7,8 @@ using Microsoft.Data.SqlClient;
 
 namespace PridaNix.Services;
 
-/// <summary>
-/// Loads a log record's row images (RowLog Contents) and decodes them into column values.
-/// Records are SQL Server's FixedVar format: status bytes, offset of the column count,
-/// fixed-length columns, column count, NULL bitmap, variable-column offsets and data.
-/// </summary>
+/// <summary>Loads a log record's row images (RowLog Contents) and decodes SQL Server's FixedVar
+/// records into column values.</summary>
 public class DataChangeService
 {
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
@@ -111,8 +108,7 @@ public class DataChangeService
             ? new List<ColumnChange>()
             : columns.Select(c => new ColumnChange
             {
-                ColumnName = c.ColumnName,
-                DataType = c.DataType,
+                ColumnName = c.ColumnName, DataType = c.DataType,
                 OldValue = Display(change.BeforeValues.GetValueOrDefault(c.ColumnName)),
                 NewValue = Display(change.AfterValues.GetValueOrDefault(c.ColumnName)),
             }).ToList();
@@ -123,11 +119,9 @@ public class DataChangeService
     /// <summary>The row key: primary-key columns, else unique-key columns, else the identity column, else none.</summary>
     public static List<TableColumnInfo> ResolveKeyColumns(List<TableColumnInfo> columns)
     {
-        var pk = columns.Where(c => c.IsPrimaryKey).ToList();
-        if (pk.Count > 0) return pk;
-        var unique = columns.Where(c => c.IsUniqueKey).ToList();
-        if (unique.Count > 0) return unique;
-        return columns.Where(c => c.IsIdentity).Take(1).ToList();
+        var key = columns.Where(c => c.IsPrimaryKey).ToList();
+        if (key.Count == 0) key = columns.Where(c => c.IsUniqueKey).ToList();
+        return key.Count > 0 ? key : columns.Where(c => c.IsIdentity).Take(1).ToList();
     }
 
     // ── LOP_MODIFY_ROW rebuild ──────────────────────────────────────────
@@ -150,8 +144,8 @@ public class DataChangeService
             if (liveImage == null || !Holds(liveImage, offset, after))
             {
                 status = liveImage == null
-                    ? $"WARNING: row {where} was not found by physloc lookup (deleted or moved since); modified values are not known."
-                    : $"WARNING: the live row at {where} has changed since this update; modified values are not known.";
+                    ? $"WARNING: row {where} not found by physloc lookup (deleted or moved since); modified values unknown."
+                    : $"WARNING: live row {where} has changed since this update; modified values unknown.";
                 // Keep what the live row shows; never guess the bytes the log does not hold.
                 var values = liveImage == null ? new Dictionary<string, object>() : DecodeRecord(liveImage, columns);
                 var layout = Layout(liveImage ?? EncodeRecord(new Dictionary<string, object>(), columns), columns);
@@ -164,7 +158,7 @@ public class DataChangeService
                 return;
             }
             image = Splice(liveImage, offset, after.Length, before);
-            status = $"verified by physloc lookup ({where}): the live row still holds the logged after-image.";
+            status = $"verified by physloc lookup ({where}): the live row holds the logged after-bytes.";
         }
 
         change.BeforeValues = DecodeRecord(image, columns);
@@ -203,7 +197,7 @@ public class DataChangeService
         await conn.OpenAsync(ct);
 
         var sql = $"USE [{EscapeBrackets(databaseName)}]; SELECT * FROM [{EscapeBrackets(schema)}].[{EscapeBrackets(entry.TableName)}] WHERE %%physloc%% = @physloc";
-        await using var cmd = new SqlCommand(sql, conn) { CommandTimeout = 60 };
+        await using var cmd = new SqlCommand(sql, conn);
         var physloc = new byte[8];
         WriteLe(physloc, 0, 4, entry.PageId);
         WriteLe(physloc, 4, 2, entry.FileId);
@@ -301,7 +295,7 @@ public class DataChangeService
     }
 
     /// <summary>Decodes a FixedVar record: NULL as DBNull, bit as bool, everything else as invariant text.</summary>
-    internal static Dictionary<string, object> DecodeRecord(byte[] rec, List<TableColumnInfo> columns)
+    private static Dictionary<string, object> DecodeRecord(byte[] rec, List<TableColumnInfo> columns)
     {
         var slots = Layout(rec, columns);
         var values = new Dictionary<string, object>();
@@ -319,7 +313,6 @@ public class DataChangeService
     private static object DecodeValue(TableColumnInfo c, byte[] r, int at, int len)
     {
         var data = r.AsSpan(at, len);
-        int timeSize = TimeSize(c.Scale);
         return c.DataType.ToLowerInvariant() switch
         {
             "tinyint" => r[at].ToString(Inv),
@@ -336,9 +329,10 @@ public class DataChangeService
                 .AddMilliseconds(Math.Round((int)ReadLe(r, at, 4) / 0.3)).ToString("yyyy-MM-dd HH:mm:ss.fff", Inv),
             "date" => DateTime.MinValue.AddDays(ReadLe(r, at, 3)).ToString("yyyy-MM-dd", Inv),
             "time" => new DateTime(ReadTime(r, at, c.Scale)).ToString("HH:mm:ss" + Fraction(c.Scale), Inv),
-            "datetime2" => DateTime.MinValue.AddDays(ReadLe(r, at + timeSize, 3)).AddTicks(ReadTime(r, at, c.Scale))
-                .ToString("yyyy-MM-dd HH:mm:ss" + Fraction(c.Scale), Inv),
-            "datetimeoffset" => DateTimeOffsetText(r, at, c.Scale),
+            "datetime2" => ReadDateTime2(r, at, c.Scale).ToString("yyyy-MM-dd HH:mm:ss" + Fraction(c.Scale), Inv),
+            "datetimeoffset" => new DateTimeOffset(ReadDateTime2(r, at, c.Scale), TimeSpan.Zero)
+                .ToOffset(TimeSpan.FromMinutes((short)ReadLe(r, at + len - 2, 2)))
+                .ToString("yyyy-MM-dd HH:mm:ss" + Fraction(c.Scale) + " zzz", Inv),
             "uniqueidentifier" => new Guid(data).ToString().ToUpperInvariant(),
             "char" => Encoding.Latin1.GetString(data).TrimEnd(' '),
             "varchar" => Encoding.Latin1.GetString(data),
@@ -358,13 +352,9 @@ public class DataChangeService
     private static long ReadTime(byte[] r, int at, int scale) =>
         ReadLe(r, at, TimeSize(scale)) * (long)Math.Pow(10, 7 - scale);
 
-    private static string DateTimeOffsetText(byte[] r, int at, int scale)
-    {
-        int timeSize = TimeSize(scale);
-        var utc = DateTime.MinValue.AddDays(ReadLe(r, at + timeSize, 3)).AddTicks(ReadTime(r, at, scale));
-        var offset = TimeSpan.FromMinutes((short)ReadLe(r, at + timeSize + 3, 2));
-        return new DateTimeOffset(utc + offset, offset).ToString("yyyy-MM-dd HH:mm:ss" + Fraction(scale) + " zzz", Inv);
-    }
+    /// <summary>datetime2 / datetimeoffset (UTC): time(n), then 3 bytes of days since 0001-01-01.</summary>
+    private static DateTime ReadDateTime2(byte[] r, int at, int scale) =>
+        DateTime.MinValue.AddDays(ReadLe(r, at + TimeSize(scale), 3)).AddTicks(ReadTime(r, at, scale));
 
     private static string DecimalText(bool negative, BigInteger unscaled, int scale)
     {
@@ -375,7 +365,7 @@ public class DataChangeService
 
     /// <summary>Encodes column values (CLR-typed, or text as a server returns it) into a FixedVar record
     /// laid out like SQL Server's: NULL bitmap always, trailing NULL variable columns left out.</summary>
-    internal static byte[] EncodeRecord(IReadOnlyDictionary<string, object> values, List<TableColumnInfo> columns)
+    private static byte[] EncodeRecord(IReadOnlyDictionary<string, object> values, List<TableColumnInfo> columns)
     {
         var fixedPart = new List<byte>();
         var bitmap = new byte[(columns.Count + 7) / 8];
@@ -404,30 +394,33 @@ public class DataChangeService
         }
 
         int varCount = varData.FindLastIndex(d => d != null) + 1;
-        var rec = new List<byte> { (byte)(varCount > 0 ? 0x30 : 0x10), 0 };
-        AddLe(rec, 2, 4 + fixedPart.Count);
-        rec.AddRange(fixedPart);
-        AddLe(rec, 2, columns.Count);
-        rec.AddRange(bitmap);
+        using var ms = new MemoryStream();
+        using var w = new BinaryWriter(ms);
+        w.Write((byte)(varCount > 0 ? 0x30 : 0x10));
+        w.Write((byte)0);
+        w.Write((ushort)(4 + fixedPart.Count));
+        w.Write(fixedPart.ToArray());
+        w.Write((ushort)columns.Count);
+        w.Write(bitmap);
         if (varCount > 0)
         {
-            AddLe(rec, 2, varCount);
-            int end = rec.Count + 2 * varCount;
+            w.Write((ushort)varCount);
+            int end = (int)ms.Position + 2 * varCount;
             foreach (var d in varData.Take(varCount))
             {
                 end += d?.Data.Length ?? 0;
-                AddLe(rec, 2, end | (d?.Pointer == true ? 0x8000 : 0));
+                w.Write((ushort)(end | (d?.Pointer == true ? 0x8000 : 0)));
             }
             foreach (var d in varData.Take(varCount))
-                rec.AddRange(d?.Data ?? Array.Empty<byte>());
+                w.Write(d?.Data ?? Array.Empty<byte>());
         }
-        return rec.ToArray();
+        w.Flush();
+        return ms.ToArray();
     }
 
     private static byte[] EncodeFixed(TableColumnInfo c, object v, int size)
     {
         var b = new byte[size];
-        int timeSize = TimeSize(c.Scale);
         switch (c.DataType.ToLowerInvariant())
         {
             case "tinyint": b[0] = Convert.ToByte(v, Inv); break;
@@ -459,16 +452,11 @@ public class DataChangeService
             case "time":
                 WriteTime(b, 0, v is TimeSpan ts ? ts.Ticks : TimeSpan.Parse(Text(v), Inv).Ticks, c.Scale);
                 break;
-            case "datetime2":
-                var d2 = ToDateTime(v);
-                WriteTime(b, 0, d2.TimeOfDay.Ticks, c.Scale);
-                WriteLe(b, timeSize, 3, d2.Date.Ticks / TimeSpan.TicksPerDay);
-                break;
+            case "datetime2": WriteDateTime2(b, ToDateTime(v), c.Scale); break;
             case "datetimeoffset":
                 var dto = v as DateTimeOffset? ?? DateTimeOffset.Parse(Text(v), Inv);
-                WriteTime(b, 0, dto.UtcDateTime.TimeOfDay.Ticks, c.Scale);
-                WriteLe(b, timeSize, 3, dto.UtcDateTime.Date.Ticks / TimeSpan.TicksPerDay);
-                WriteLe(b, timeSize + 3, 2, (long)dto.Offset.TotalMinutes);
+                WriteDateTime2(b, dto.UtcDateTime, c.Scale);
+                WriteLe(b, size - 2, 2, (long)dto.Offset.TotalMinutes);
                 break;
             case "uniqueidentifier": (v as Guid? ?? Guid.Parse(Text(v))).ToByteArray().CopyTo(b, 0); break;
             case "char": Pad(Encoding.Latin1.GetBytes(Text(v)), b, 0x20); break;
@@ -502,6 +490,12 @@ public class DataChangeService
     private static void WriteTime(byte[] b, int at, long ticks, int scale) =>
         WriteLe(b, at, TimeSize(scale), ticks / (long)Math.Pow(10, 7 - scale));
 
+    private static void WriteDateTime2(byte[] b, DateTime dt, int scale)
+    {
+        WriteTime(b, 0, dt.TimeOfDay.Ticks, scale);
+        WriteLe(b, TimeSize(scale), 3, dt.Date.Ticks / TimeSpan.TicksPerDay);
+    }
+
     private static long ReadLe(byte[] r, int at, int length)
     {
         long v = 0;
@@ -514,12 +508,6 @@ public class DataChangeService
     {
         for (int i = 0; i < length; i++)
             b[at + i] = (byte)(value >> (8 * i));
-    }
-
-    private static void AddLe(List<byte> b, int length, long value)
-    {
-        for (int i = 0; i < length; i++)
-            b.Add((byte)(value >> (8 * i)));
     }
 
     private static string? Display(object? v) => v switch
