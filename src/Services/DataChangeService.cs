@@ -124,7 +124,7 @@ public class DataChangeService
         return key.Count > 0 ? key : columns.Where(c => c.IsIdentity).Take(1).ToList();
     }
 
-    // ── LOP_MODIFY_ROW rebuild ──────────────────────────────────────────
+    // ── LOP_MODIFY_ROW rebuild ──
 
     /// <summary>RowLog Contents 0/1 hold the bytes before/after at [Offset in Row]. Finds the whole record
     /// as it was before this change — from the log, else from the live row — and decodes both sides.</summary>
@@ -226,7 +226,7 @@ public class DataChangeService
         return result;
     }
 
-    // ── Record format ───────────────────────────────────────────────────
+    // ── Record format ──
 
     /// <summary>Where one column's bytes sit in a record (bit columns: the shared byte and the bit in it).</summary>
     private readonly record struct ColumnSlot(int Start, int Length, int Bit, bool IsNull, bool IsPointer);
