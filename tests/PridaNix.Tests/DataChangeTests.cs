@@ -33,12 +33,12 @@ public class DataChangeTests : IAsyncLifetime
 
     private TransactionInfo Tx(int n) => _txns.Single(t => t.TransactionId == $"0000:{0x3e7 + n:x8}");
 
-    private async Task<(RowChange Change, List<ColumnChange> Diffs)> DecodeAsync(int txn, List<LogEntry>? all = null)
+    private async Task<(RowChange Change, List<ColumnChange> Diffs)> DecodeAsync(int txn)
     {
         var svc = new DataChangeService(_cs);
         var entry = Tx(txn).Entries.Single(e => e.IsDml);
         var detail = await svc.GetEntryDetailAsync("Shop", entry.CurrentLsn, "");
-        return await svc.DecodeEntryAsync("Shop", entry, detail, all ?? _entries);
+        return await svc.DecodeEntryAsync("Shop", entry, detail, _entries);
     }
 
     private static string Flat(RecoveryScript s) => Regex.Replace(s.SqlScript, @"\s+", " ");
