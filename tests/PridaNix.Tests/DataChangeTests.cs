@@ -1,7 +1,6 @@
 using System.Text.RegularExpressions;
 using PridaNix.Models;
 using PridaNix.Services;
-using SqlServerStandIn;
 using Xunit;
 
 namespace PridaNix.Tests;
@@ -10,26 +9,27 @@ namespace PridaNix.Tests;
 /// scripts built on them. Log: T1 insert tEmployee 12345 (the public example record); T2 update of that
 /// row (DEPT01→DEPT02); T3 delete Customers 7; T4 update Customers 8 (only live row); T5 update of
 /// tEmployee 2 whose live row has changed since.</summary>
-public class DataChangeTests : IAsyncLifetime
+public class DataChangeTests : IClassFixture<DataChangeTests.Fixture>, IAsyncLifetime
 {
-    private StandInServer _server = null!;
-    private string _cs = "";
+    public class Fixture : StandInFixture
+    {
+        public Fixture() : base(SamplePath(Path.Combine("..", "..", "..", "tests", "PridaNix.Tests", "Data", "datachange.json")), "sa", "pw") { }
+    }
+
+    private readonly string _cs;
     private List<LogEntry> _entries = new();
     private List<TransactionInfo> _txns = new();
 
+    public DataChangeTests(Fixture fx) => _cs = fx.ConnectionString;
+
     public async Task InitializeAsync()
     {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "PridaNix.sln"))) dir = dir.Parent!;
-        _server = new StandInServer(Path.Combine(dir.FullName, "tests", "PridaNix.Tests", "Data", "datachange.json"));
-        _server.Start();
-        _cs = $"Data Source=127.0.0.1,{_server.Port};User ID=sa;Password=pw;Encrypt=False;TrustServerCertificate=True;Pooling=false";
         _entries = await new TransactionLogService(_cs).ReadOnlineLogAsync("Shop");
         TransactionLogService.EnrichTransactionMetadata(_entries);
         _txns = TransactionLogService.BuildTransactions(_entries);
     }
 
-    public Task DisposeAsync() { _server.Stop(); return Task.CompletedTask; }
+    public Task DisposeAsync() => Task.CompletedTask;
 
     private TransactionInfo Tx(int n) => _txns.Single(t => t.TransactionId == $"0000:{0x3e7 + n:x8}");
 
