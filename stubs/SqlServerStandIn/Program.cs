@@ -8,11 +8,11 @@ if (args.Length < 1)
     return 2;
 }
 
+using var stop = new ManualResetEventSlim();
+Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Set(); };
+
 using var server = new StandInServer(args[0]);
 server.Start(args.Length > 1 ? int.Parse(args[1]) : 14333);
 Console.WriteLine($"SQL Server stand-in listening on 127.0.0.1,{server.Port} (Ctrl+C to stop)");
-
-using var stop = new ManualResetEventSlim();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Set(); };
 stop.Wait();
 return 0;

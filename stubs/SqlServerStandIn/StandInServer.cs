@@ -60,8 +60,9 @@ public sealed class StandInServer : IDisposable
         try
         {
             var s = client.GetStream();
-            while (await Packets.ReadAsync(s) is var (type, payload))
+            while (await Packets.ReadAsync(s) is var (type, reset, payload))
             {
+                if (reset) statements.Database = statements.LoginDatabase;
                 bool close = false;
                 byte[] reply;
                 switch (type)
@@ -121,7 +122,7 @@ public sealed class StandInServer : IDisposable
         else
         {
             close = false;
-            statements.Database = statements.FindDatabase(database)?.Name ?? "master";
+            statements.Database = statements.LoginDatabase = statements.FindDatabase(database)?.Name ?? "master";
             int requested = BitConverter.ToInt32(p, 8);
             if (requested >= 512) packetSize = Math.Min(requested, 32767);
             w.EnvChange(1, statements.Database, "master");

@@ -18,6 +18,9 @@ sealed class Statements(StandInData data)
     /// <summary>The session's current database.</summary>
     public string Database { get; set; } = "master";
 
+    /// <summary>The database the login opened, which a session reset returns to.</summary>
+    public string LoginDatabase { get; set; } = "master";
+
     public DatabaseData? FindDatabase(string name)
         => data.Databases.FirstOrDefault(d => d.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
 
@@ -50,9 +53,10 @@ sealed class Statements(StandInData data)
             if (rpc) { w.ReturnStatus(); w.Done(0, null, 0xFE); }
             else w.EndBatch();
         }
-        catch (StandInError e)
+        catch (Exception e) // anything unforeseen reaches the client as an error, not a dropped connection
         {
-            w.Error(e.Number, e.Message, e.Severity);
+            var error = e as StandInError ?? new StandInError(50000, "SQL Server stand-in: " + e.Message);
+            w.Error(error.Number, error.Message, error.Severity);
             w.Done(2, null, rpc ? (byte)0xFE : (byte)0xFD);
         }
         return w.ToArray();
@@ -83,7 +87,7 @@ sealed class Statements(StandInData data)
     ResultSet Log(string sql, Dictionary<string, object?> prms, List<Record> records)
     {
         var select = Regex.Match(sql, @"\bSELECT\s+(DISTINCT\s+)?", I);
-        int from = Regex.Match(sql, @"\bFROM\s+fn_", I).Index;
+        int from = Regex.Match(sql, @"\bFROM\s+(sys\.)?fn_", I).Index;
         var items = SplitTopLevel(sql[(select.Index + select.Length)..from]).Select(Item).ToList();
 
         IEnumerable<Record> rows = records;

@@ -24,19 +24,22 @@ sealed class StandInError(int number, string message, byte severity = 16) : Exce
 
 static class Packets
 {
-    /// <summary>Reads one message (packets up to the one with status EOM); null when the client closed.</summary>
-    public static async Task<(byte Type, byte[] Payload)?> ReadAsync(Stream s)
+    /// <summary>Reads one message (packets up to the one with status EOM); null when the client closed.
+    /// Status bit 0x08 of its first packet asks to reset the session (a pooled connection reused).</summary>
+    public static async Task<(byte Type, bool Reset, byte[] Payload)?> ReadAsync(Stream s)
     {
         var message = new MemoryStream();
         var head = new byte[8];
+        bool reset = false;
         while (true)
         {
             try { await s.ReadExactlyAsync(head); }
             catch (EndOfStreamException) { return null; }
+            reset |= message.Length == 0 && (head[1] & 0x08) != 0;
             var body = new byte[((head[2] << 8) | head[3]) - 8];
             await s.ReadExactlyAsync(body);
             message.Write(body);
-            if ((head[1] & 1) != 0) return (head[0], message.ToArray());
+            if ((head[1] & 1) != 0) return (head[0], reset, message.ToArray());
         }
     }
 
