@@ -14,6 +14,8 @@ public sealed class StandInServer : IDisposable
     readonly ConcurrentDictionary<TcpClient, byte> _clients = new();
     TcpListener? _listener;
     StandInData _data = new();
+    DateTime _dataWritten;
+    readonly Lock _dataLock = new();
 
     public StandInServer(string dataFilePath) => _dataFilePath = dataFilePath;
 
@@ -22,7 +24,7 @@ public sealed class StandInServer : IDisposable
 
     public void Start(int port = 0)
     {
-        _data = StandInData.Load(_dataFilePath);
+        Data();
         _listener = new TcpListener(IPAddress.Loopback, port);
         _listener.Start();
         Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
@@ -38,6 +40,17 @@ public sealed class StandInServer : IDisposable
     }
 
     public void Dispose() => Stop();
+
+    /// <summary>The data file's content, read again whenever the file has been written since (the log grows as on a server).</summary>
+    StandInData Data()
+    {
+        lock (_dataLock)
+        {
+            var written = File.GetLastWriteTimeUtc(_dataFilePath);
+            if (written != _dataWritten) { _data = StandInData.Load(_dataFilePath); _dataWritten = written; }
+            return _data;
+        }
+    }
 
     async Task AcceptAsync(TcpListener listener)
     {
@@ -55,7 +68,7 @@ public sealed class StandInServer : IDisposable
 
     async Task ServeAsync(TcpClient client)
     {
-        var statements = new Statements(_data);
+        var statements = new Statements(Data);
         int packetSize = 4096;
         try
         {
@@ -115,7 +128,7 @@ public sealed class StandInServer : IDisposable
 
         var w = new TdsWriter();
         close = true;
-        if (!_data.Logins.Any(l => l.Name.Equals(user, StringComparison.OrdinalIgnoreCase) && l.Password == password))
+        if (!Data().Logins.Any(l => l.Name.Equals(user, StringComparison.OrdinalIgnoreCase) && l.Password == password))
             w.Error(18456, $"Login failed for user '{user}'.", 14);
         else if (database.Length > 0 && statements.FindDatabase(database) == null)
             w.Error(4060, $"Cannot open database \"{database}\" requested by the login. The login failed.", 11);

@@ -8,7 +8,7 @@ using Record = System.Collections.Generic.Dictionary<string, System.Text.Json.Js
 
 namespace SqlServerStandIn;
 
-sealed class Statements(StandInData data)
+sealed class Statements(Func<StandInData> data)
 {
     const RegexOptions I = RegexOptions.IgnoreCase | RegexOptions.Singleline;
     const string Name = @"(\[(?:[^\]]|\]\])*\]|\w+)";
@@ -22,7 +22,7 @@ sealed class Statements(StandInData data)
     public string LoginDatabase { get; set; } = "master";
 
     public DatabaseData? FindDatabase(string name)
-        => data.Databases.FirstOrDefault(d => d.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+        => data().Databases.FirstOrDefault(d => d.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
 
     DatabaseData? Current => FindDatabase(Database);
 
@@ -73,9 +73,9 @@ sealed class Statements(StandInData data)
         if (Has(sql, "%%physloc%%")) return Physloc(sql, prms);
         if (Has(sql, @"INFORMATION_SCHEMA\.COLUMNS")) return Columns(prms);
         if (Has(sql, @"\bsys\.databases\b"))
-            return List(new Col("name", ColType.Text), data.Databases.Select(d => d.Name).Order(StringComparer.OrdinalIgnoreCase));
+            return List(new Col("name", ColType.Text), data().Databases.Select(d => d.Name).Order(StringComparer.OrdinalIgnoreCase));
         if (Has(sql, @"\bsys\.server_principals\b"))
-            return List(new Col("name", ColType.Text), data.Logins.Select(l => l.Name).Order(StringComparer.OrdinalIgnoreCase));
+            return List(new Col("name", ColType.Text), data().Logins.Select(l => l.Name).Order(StringComparer.OrdinalIgnoreCase));
         if (Has(sql, @"\bsys\.tables\b"))
             return List(new Col("", ColType.Text), (Current?.Tables ?? new())
                 .OrderBy(t => t.Schema, StringComparer.OrdinalIgnoreCase).ThenBy(t => t.Name, StringComparer.OrdinalIgnoreCase)
@@ -144,7 +144,7 @@ sealed class Statements(StandInData data)
     }
 
     string? LoginName(string? sid)
-        => sid == null ? null : data.Logins.FirstOrDefault(l => Hex(l.Sid) == Hex(sid))?.Name;
+        => sid == null ? null : data().Logins.FirstOrDefault(l => Hex(l.Sid) == Hex(sid))?.Name;
 
     /// <summary>`SELECT * FROM [schema].[table] WHERE %%physloc%% = @p`: page (4), file (2), slot (2), little-endian.</summary>
     ResultSet Physloc(string sql, Dictionary<string, object?> prms)
