@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using PridaNix.Models;
@@ -612,7 +613,7 @@ public class RecoveryService
         sb.AppendLine("GO");
         sb.AppendLine();
 
-        var schema = EscapeBrackets(entry.SchemaName);
+        var schema = EscapeBrackets(EffectiveSchema(entry));
         var table = EscapeBrackets(entry.TableName);
         var keyCols = DataChangeService.ResolveKeyColumns(columns);
         var colMap = columns.ToDictionary(c => c.ColumnName, c => c, StringComparer.OrdinalIgnoreCase);
@@ -725,7 +726,7 @@ public class RecoveryService
         sb.AppendLine("GO");
         sb.AppendLine();
 
-        var schema = EscapeBrackets(entry.SchemaName);
+        var schema = EscapeBrackets(EffectiveSchema(entry));
         var table = EscapeBrackets(entry.TableName);
         var keyCols = DataChangeService.ResolveKeyColumns(columns);
         var colMap = columns.ToDictionary(c => c.ColumnName, c => c, StringComparer.OrdinalIgnoreCase);
@@ -823,7 +824,7 @@ public class RecoveryService
         RowChange change,
         List<TableColumnInfo> columns)
     {
-        var schema = EscapeBrackets(entry.SchemaName);
+        var schema = EscapeBrackets(EffectiveSchema(entry));
         var table = EscapeBrackets(entry.TableName);
         var keyCols = DataChangeService.ResolveKeyColumns(columns);
         var colMap = columns.ToDictionary(c => c.ColumnName, c => c, StringComparer.OrdinalIgnoreCase);
@@ -1098,6 +1099,7 @@ public class RecoveryService
     private static void AppendInsert(System.Text.StringBuilder sb, string schema, string table,
         List<string> cols, Dictionary<string, object> values, Dictionary<string, TableColumnInfo> colMap, List<TableColumnInfo> columns)
     {
+        cols = cols.Where(c => colMap.GetValueOrDefault(c)?.DataType.ToLowerInvariant() is not ("timestamp" or "rowversion")).ToList();
         var hasIdentity = columns.Any(c => c.IsIdentity && cols.Any(n => n.Equals(c.ColumnName, StringComparison.OrdinalIgnoreCase)));
         if (hasIdentity)
             sb.AppendLine($"SET IDENTITY_INSERT [{schema}].[{table}] ON;");
@@ -1137,7 +1139,9 @@ public class RecoveryService
     private static string FormatSqlValue(object value, TableColumnInfo? col = null)
     {
         if (value is null || value is DBNull) return "NULL";
-        var s = value.ToString() ?? "";
+        var s = value is DateTime d
+            ? d.ToString(col?.DataType?.ToLowerInvariant() == "datetime2" ? "yyyy-MM-ddTHH:mm:ss.fffffff" : "yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture)
+            : Convert.ToString(value, CultureInfo.InvariantCulture) ?? "";
         if (string.Equals(s, "NULL", StringComparison.Ordinal)) return "NULL";
         // Partial bytes: comment the placeholder out so the rest of the script
         // can still execute, and let the user fill it from the backup.
@@ -1168,8 +1172,8 @@ public class RecoveryService
                     ? s
                     : value is bool b
                         ? (b ? "1" : "0")
-                        : value is DateTime dt
-                            ? $"'{dt:yyyy-MM-dd HH:mm:ss.fff}'"
+                        : value is DateTime
+                            ? $"'{s}'"
                             : $"N'{s.Replace("'", "''")}'";
         }
     }
@@ -1178,7 +1182,7 @@ public class RecoveryService
     {
         sb.AppendLine($"{label}:");
         foreach (var kvp in values)
-            sb.AppendLine($"--   {kvp.Key} = {kvp.Value}");
+            sb.AppendLine($"--   {kvp.Key} = {kvp.Value?.ToString()?.ReplaceLineEndings(" ")}");
     }
 
     private static string EscapeBrackets(string name) => name.Replace("]", "]]");

@@ -122,6 +122,32 @@ public class DataChangeTests : IClassFixture<DataChangeTests.Fixture>, IAsyncLif
     }
 
     [Fact]
+    public void RowScripts_DefaultSchema_SkipRowversion_InvariantLiterals_CommentedValues()
+    {
+        var cols = new List<TableColumnInfo>
+        {
+            new() { ColumnName = "Id", DataType = "int", IsPrimaryKey = true, OrdinalPosition = 1 },
+            new() { ColumnName = "Note", DataType = "varchar", OrdinalPosition = 2 },
+            new() { ColumnName = "Ver", DataType = "timestamp", OrdinalPosition = 3 },
+            new() { ColumnName = "Price", DataType = "decimal", OrdinalPosition = 4 },
+            new() { ColumnName = "At", DataType = "datetime2", OrdinalPosition = 5 },
+        };
+        var entry = new LogEntry { Operation = "LOP_DELETE_ROWS", SchemaName = "", TableName = "T" };
+        var change = new RowChange { BeforeValues = new() { ["Id"] = "1", ["Note"] = "a\nDROP TABLE T", ["Ver"] = "0x00000000000007D1",
+            ["Price"] = 1.5m, ["At"] = new DateTime(2024, 3, 4, 5, 6, 7).AddTicks(1234567) } };
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new("de-DE");
+        try
+        {
+            Assert.Contains("INSERT INTO [dbo].[T] ([Id], [Note], [Price], [At]) VALUES (1, 'a DROP TABLE T', 1.5, '2024-03-04T05:06:07.1234567');",
+                Regex.Replace(RecoveryService.GenerateRowUndoScript("Shop", entry, change, cols), @"\s+", " "));
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+        var redo = RecoveryService.GenerateRowRedoScript("Shop", entry, change, cols);
+        Assert.All(redo.Split('\n').Where(l => l.Contains("DROP TABLE")), l => Assert.StartsWith("--", l.TrimStart()));
+    }
+
+    [Fact]
     public void ResolveKeyColumns_FallsBackToUniqueThenIdentity()
     {
         TableColumnInfo Col(string n, bool unique = false, bool identity = false) => new() { ColumnName = n, IsUniqueKey = unique, IsIdentity = identity };
