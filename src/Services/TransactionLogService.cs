@@ -257,8 +257,8 @@ public class TransactionLogService
         var sql = $@"
             USE [{EscapeBrackets(databaseName)}];
             SELECT DISTINCT 
-                CASE WHEN CHARINDEX('.', [AllocUnitName]) > 0 
-                     THEN LEFT([AllocUnitName], CHARINDEX('.', [AllocUnitName]) - 1) 
+                CASE WHEN PARSENAME([AllocUnitName], 3) IS NOT NULL
+                     THEN PARSENAME([AllocUnitName], 3) + '.' + PARSENAME([AllocUnitName], 2)
                      ELSE [AllocUnitName] END AS TableName
             FROM fn_dblog(NULL, NULL)
             WHERE [AllocUnitName] IS NOT NULL

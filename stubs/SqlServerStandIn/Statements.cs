@@ -130,8 +130,8 @@ sealed class Statements(Func<StandInData> data)
             : Regex.Matches(expr, @"\[([^\]]+)\]").LastOrDefault()?.Groups[1].Value ?? expr.Trim();
         if (Has(expr, @"\bSUSER_SNAME\s*\("))
             return (new Col(name, ColType.Text), r => LoginName(Str(r, "Transaction SID")));
-        if (Has(expr, @"\bCHARINDEX\s*\(")) // LEFT([AllocUnitName], CHARINDEX('.', ...) - 1)
-            return (new Col(name, ColType.Text), r => Str(r, "AllocUnitName")?.Split('.')[0]);
+        if (Has(expr, @"\bPARSENAME\s*\(")) // schema.table of a schema.table.index name, else the whole name
+            return (new Col(name, ColType.Text), r => Str(r, "AllocUnitName") is { } a && a.Split('.') is { Length: 3 or 4 } p ? $"{p[^3]}.{p[^2]}" : Str(r, "AllocUnitName"));
         var col = name switch
         {
             "Transaction SID" => new Col(name, ColType.Binary),

@@ -35,6 +35,7 @@ public class LogReadTests : IClassFixture<StandInFixture>
         var longOnes = await _svc.ReadOnlineLogAsync("ShopDb", new LogFilter { MinLogRecordLength = 125 });
         Assert.NotEmpty(longOnes);
         Assert.All(longOnes, e => Assert.True(e.LogRecordLength >= 125));
+        Assert.Equal(new[] { "dbo.Customers", "dbo.Products" }, await _svc.GetAffectedTablesAsync("ShopDb"));
     }
 
     [Fact]
