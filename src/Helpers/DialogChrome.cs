@@ -65,7 +65,18 @@ namespace PridaNix.Helpers
                 // Cover the adorned element as it changes size.
                 if (adorned is FrameworkElement element)
                 {
-                    element.SizeChanged += (_, _) => InvalidateVisual();
+                    element.SizeChanged += OnAdornedSizeChanged;
+                }
+            }
+
+            private void OnAdornedSizeChanged(object sender, SizeChangedEventArgs e) => InvalidateVisual();
+
+            /// <summary>Unhooks the size handler once the scrim is removed.</summary>
+            public void Detach()
+            {
+                if (AdornedElement is FrameworkElement element)
+                {
+                    element.SizeChanged -= OnAdornedSizeChanged;
                 }
             }
 
@@ -539,6 +550,7 @@ namespace PridaNix.Helpers
             {
                 // No decorator in the owner's template — install one
                 // around the content, then retrieve the layer.
+                owner.Content = null;
                 owner.Content = new AdornerDecorator { Child = content };
                 layer = AdornerLayer.GetAdornerLayer(content);
                 if (layer == null)
@@ -572,6 +584,7 @@ namespace PridaNix.Helpers
             {
                 AdornerLayer.GetAdornerLayer(state.Scrim.AdornedElement)
                     ?.Remove(state.Scrim);
+                state.Scrim.Detach();
                 state.Scrim = null;
             }
             else

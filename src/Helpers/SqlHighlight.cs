@@ -40,8 +40,8 @@ public static class SqlHighlight
     private static readonly Brush FgIdentifierL = Mk(0, 16, 128);
     private static readonly Brush FgSysVarL     = Mk(0, 128, 128);
 
-    // Live boxes that need re-rendering when the app theme changes.
-    private static readonly HashSet<RichTextBox> _targets = new();
+    // Live boxes that need re-rendering when the app theme changes (held weakly, so closed windows can go).
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<RichTextBox, object> _targets = new();
     private static bool _themeHooked;
 
     // ── Document / control chrome brushes ──
@@ -63,7 +63,7 @@ public static class SqlHighlight
     private static void OnTextChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
         if (d is not RichTextBox rtb) return;
-        _targets.Add(rtb);
+        _targets.AddOrUpdate(rtb, rtb);
         EnsureThemeHook();
 
         // Render immediately (works if IsVisible is already true, e.g. popup already open)
@@ -99,7 +99,7 @@ public static class SqlHighlight
     public static void ApplyTheme(RichTextBox rtb)
     {
         if (rtb is null) return;
-        _targets.Add(rtb);
+        _targets.AddOrUpdate(rtb, rtb);
         EnsureThemeHook();
         Render(rtb, GetText(rtb) ?? string.Empty);
     }
@@ -129,7 +129,7 @@ public static class SqlHighlight
         _themeHooked = true;
         PridaNix.Services.ThemeService.ThemeChanged += (_, _) =>
         {
-            foreach (var rtb in _targets.ToArray())
+            foreach (var rtb in _targets.Select(t => t.Key).ToArray())
             {
                 try { Render(rtb, GetText(rtb) ?? string.Empty); }
                 catch { _targets.Remove(rtb); }

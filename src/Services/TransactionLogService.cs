@@ -530,10 +530,10 @@ public class TransactionLogService
         }
         catch
         {
-            // ignore — fall back to preferred
+            // ignore — no header: keep the connection's current database
         }
 
-        return preferred;
+        return null;
     }
 
     private static void AddFilterParameters(SqlCommand cmd, LogFilter? filter)

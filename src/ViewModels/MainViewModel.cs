@@ -873,7 +873,11 @@ namespace PridaNix.ViewModels
                 var json = JsonSerializer.Serialize(SavedServers.ToList(), new JsonSerializerOptions { WriteIndented = true });
                 File.WriteAllText(ServersFilePath, json);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"The server list could not be saved: {ex.Message}",
+                    "Saved Servers", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
 
         // --- Database loading ---
@@ -1156,8 +1160,11 @@ namespace PridaNix.ViewModels
 
             RebuildSchemaChanges(cleaned);
 
+            var isolatedIds = _allTransactions.Concat(Transactions).Where(t => t.IsIsolated)
+                .Select(t => t.TransactionId).ToHashSet(StringComparer.OrdinalIgnoreCase);
             _allTransactions = TransactionLogService.BuildTransactions(
                 cleaned.OrderBy(e => e.CurrentLsn).ToList());
+            foreach (var t in _allTransactions) t.IsIsolated = isolatedIds.Contains(t.TransactionId);
             ApplySummary(TransactionLogService.BuildSummary(cleaned, _allTransactions));
 
             var txnsFiltered = _allTransactions.AsEnumerable();
@@ -1179,6 +1186,7 @@ namespace PridaNix.ViewModels
 
             Transactions.Clear();
             foreach (var txn in txnsFiltered) Transactions.Add(txn);
+            IsolatedCount = Transactions.Count(t => t.IsIsolated);
 
             StatusText = $"Showing {result.Count:N0} of {_allLogEntries.Count:N0} entries" +
                 (SchemaChanges.Count > 0 ? $" · {SchemaChanges.Count:N0} schema/truncate" : "") + ".";
@@ -2142,7 +2150,7 @@ namespace PridaNix.ViewModels
 
         private void ClearIsolation()
         {
-            foreach (var txn in Transactions) txn.IsIsolated = false;
+            foreach (var txn in _allTransactions.Concat(Transactions)) txn.IsIsolated = false;
             IsolatedCount = 0;
             // Force refresh
             var temp = Transactions.ToList();
