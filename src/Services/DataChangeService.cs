@@ -177,11 +177,11 @@ public class DataChangeService
                         && string.CompareOrdinal(e.CurrentLsn, entry.CurrentLsn) < 0)
             .OrderBy(e => e.CurrentLsn, StringComparer.Ordinal)
             .ToList();
-        int insert = history.FindLastIndex(e => e.Operation == "LOP_INSERT_ROWS");
-        if (insert < 0) return null;
+        int insertIndex = history.FindLastIndex(e => e.Operation == "LOP_INSERT_ROWS");
+        if (insertIndex < 0) return null;
 
-        var image = (await GetEntryDetailAsync(databaseName, history[insert].CurrentLsn, history[insert].SourceFilePath, ct)).RowLogContents0;
-        foreach (var e in history.Skip(insert + 1).Where(e => e.Operation == "LOP_MODIFY_ROW"))
+        var image = (await GetEntryDetailAsync(databaseName, history[insertIndex].CurrentLsn, history[insertIndex].SourceFilePath, ct)).RowLogContents0;
+        foreach (var e in history.Skip(insertIndex + 1).Where(e => e.Operation == "LOP_MODIFY_ROW"))
         {
             var d = await GetEntryDetailAsync(databaseName, e.CurrentLsn, e.SourceFilePath, ct);
             if (image == null || d.RowLogContents1 == null || !Holds(image, d.OffsetInRow, d.RowLogContents0))

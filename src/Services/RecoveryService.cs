@@ -379,7 +379,7 @@ public class RecoveryService
         var sb = new StringBuilder();
 
         sb.AppendLine("-- ═══════════════════════════════════════════════════════");
-        sb.AppendLine($"-- Point-in-Time Recovery Script");
+        sb.AppendLine("-- Point-in-Time Recovery Script");
         sb.AppendLine($"-- Table: {tableName}");
         sb.AppendLine($"-- Target Time: {targetTime:yyyy-MM-dd HH:mm:ss}");
         sb.AppendLine($"-- Generated: {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
@@ -401,7 +401,7 @@ public class RecoveryService
                 Type = RecoveryType.PointInTime,
                 SqlScript = sb.ToString(),
                 AffectedRows = 0,
-                Description = $"Dropped table cannot be restored with point-in-time undo"
+                Description = "Dropped table cannot be restored with point-in-time undo"
             };
         }
 
@@ -953,7 +953,7 @@ public class RecoveryService
     }
 
     /// <summary>Adds a comment when the WHERE clause could not use the primary key.</summary>
-    private static void AppendWhereNote(System.Text.StringBuilder sb, List<TableColumnInfo> keyCols, string? allColsKind = null)
+    private static void AppendWhereNote(StringBuilder sb, List<TableColumnInfo> keyCols, string? allColsKind = null)
     {
         if (keyCols.Count == 0)
         {
@@ -1015,7 +1015,7 @@ public class RecoveryService
     /// <summary>Surface lookup-status from the decoded values, in one of two styles:
     /// — clean verified tag → a single "Lookup:" line;
     /// — anything else (warning, placeholder, custom message) → high-visibility banner</summary>
-    private static void AppendLookupStatus(System.Text.StringBuilder sb, RowChange change)
+    private static void AppendLookupStatus(StringBuilder sb, RowChange change)
     {
         string? status = null;
         if (change.AfterValues.TryGetValue("[LookupStatus]", out var a) && a is string s1 && !string.IsNullOrEmpty(s1))
@@ -1034,8 +1034,8 @@ public class RecoveryService
         sb.AppendLine("-- ╔══════════════════════════════════════════════════════════════════════╗");
         sb.AppendLine("-- ║  ⚠  LOOKUP WARNING — review before executing                         ║");
         sb.AppendLine("-- ╠══════════════════════════════════════════════════════════════════════╣");
-        foreach (var l in WrapForBanner(status, 68))
-            sb.AppendLine($"-- ║  {l.PadRight(68)}║");
+        foreach (var line in WrapForBanner(status, 68))
+            sb.AppendLine($"-- ║  {line.PadRight(68)}║");
         sb.AppendLine("-- ║  Generated script may set partial / placeholder values. Verify each  ║");
         sb.AppendLine("-- ║  column and WHERE clause manually before running.                    ║");
         sb.AppendLine("-- ╚══════════════════════════════════════════════════════════════════════╝");
@@ -1096,7 +1096,7 @@ public class RecoveryService
         }).ToList();
     }
 
-    private static void AppendInsert(System.Text.StringBuilder sb, string schema, string table,
+    private static void AppendInsert(StringBuilder sb, string schema, string table,
         List<string> cols, Dictionary<string, object> values, Dictionary<string, TableColumnInfo> colMap, List<TableColumnInfo> columns)
     {
         cols = cols.Where(c => colMap.GetValueOrDefault(c)?.DataType.ToLowerInvariant() is not ("timestamp" or "rowversion")).ToList();
@@ -1150,8 +1150,8 @@ public class RecoveryService
 
         // Column-type-aware formatting: bit needs 1/0 not TRUE/FALSE; binary values
         // get a 0x prefix when missing.
-        var ct = col?.DataType?.ToLowerInvariant() ?? "";
-        switch (ct)
+        var dataType = col?.DataType?.ToLowerInvariant() ?? "";
+        switch (dataType)
         {
             case "int" or "bigint" or "smallint" or "tinyint" or "decimal" or "numeric"
                 or "money" or "float" or "smallmoney" or "real":
@@ -1178,7 +1178,7 @@ public class RecoveryService
         }
     }
 
-    private static void AppendDecodedValues(System.Text.StringBuilder sb, string label, Dictionary<string, object> values)
+    private static void AppendDecodedValues(StringBuilder sb, string label, Dictionary<string, object> values)
     {
         sb.AppendLine($"{label}:");
         foreach (var kvp in values)

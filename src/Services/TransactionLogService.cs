@@ -351,11 +351,11 @@ public class TransactionLogService
             ActiveTransactions = transactions.Count(t => t.Status == TransactionStatus.Active),
         };
 
-        var invariant = entries.Where(e => e.TransactionBeginTime > DateTime.MinValue).ToList();
-        if (invariant.Count > 0)
+        var timedEntries = entries.Where(e => e.TransactionBeginTime > DateTime.MinValue).ToList();
+        if (timedEntries.Count > 0)
         {
-            summary.FirstEntryTime = invariant.Min(e => e.TransactionBeginTime);
-            summary.LastEntryTime = invariant.Max(e => e.TransactionBeginTime);
+            summary.FirstEntryTime = timedEntries.Min(e => e.TransactionBeginTime);
+            summary.LastEntryTime = timedEntries.Max(e => e.TransactionBeginTime);
         }
 
         // Qualify tables as schema.table so splits/expands line up with the table tree.
@@ -588,7 +588,7 @@ public class TransactionLogService
             SlotId = SafeGetInt(reader, "Slot ID"),
             LogRecordLength = SafeGetLong(reader, "Log Record Length"),
             Description = SafeGetString(reader, "Description"),
-            RowLogContentLength = SafeGetBytes(reader, "RowLog Contents 0"),
+            RowLogContentLength = SafeGetByteLength(reader, "RowLog Contents 0"),
         };
     }
 
@@ -673,7 +673,7 @@ public class TransactionLogService
         }
         catch { return null; }
     }
-    private static int SafeGetBytes(SqlDataReader reader, string column)
+    private static int SafeGetByteLength(SqlDataReader reader, string column)
     {
         try {
             var o = reader.GetOrdinal(column);
@@ -737,10 +737,10 @@ public class TransactionLogService
     /// server rejects it (e.g. insufficient permissions) so the caller can degrade.</summary>
     private static async Task<bool> TrySetSessionTraceFlagAsync(SqlConnection conn, int flag, bool enable, CancellationToken ct)
     {
-        var verb = enable ? "DBCC TRACEON({0})" : "DBCC TRACEOFF({0})";
+        var commandFormat = enable ? "DBCC TRACEON({0})" : "DBCC TRACEOFF({0})";
         try
         {
-            await using var cmd = new SqlCommand(string.Format(verb, flag), conn) { CommandTimeout = 15 };
+            await using var cmd = new SqlCommand(string.Format(commandFormat, flag), conn) { CommandTimeout = 15 };
             await cmd.ExecuteNonQueryAsync(ct);
             return true;
         }
