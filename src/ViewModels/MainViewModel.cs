@@ -27,7 +27,7 @@ namespace PridaNix.ViewModels
 
         public static readonly string[] DurationOptions =
         {
-            "All available","Last 1 Hour","Last 2 Hours","Last 3 Hours","Last 4 Hours","Last 5 Hours","Last 6 Hours"
+            DurationAllAvailable,"Last 1 Hour","Last 2 Hours","Last 3 Hours","Last 4 Hours","Last 5 Hours","Last 6 Hours"
         };
 
         public const string DurationAllAvailable = "All available";
@@ -569,10 +569,10 @@ namespace PridaNix.ViewModels
             _monitorFilterTransactionId = "";
             _monitorFilterUseDuration = true;
             _monitorFilterDuration = "Last 1 Hour";
-            _monitorFilterStartTime = System.DateTime.Today;
-            _monitorFilterStartTimeText = System.DateTime.Now.AddHours(-1).ToString("h:mm tt");
-            _monitorFilterEndTime = System.DateTime.Today;
-            _monitorFilterEndTimeText = System.DateTime.Now.ToString("h:mm tt");
+            _monitorFilterStartTime = DateTime.Today;
+            _monitorFilterStartTimeText = DateTime.Now.AddHours(-1).ToString("h:mm tt");
+            _monitorFilterEndTime = DateTime.Today;
+            _monitorFilterEndTimeText = DateTime.Now.ToString("h:mm tt");
             _loadingMessage = "Working…";
             _statusText = "Ready";
             _trialText = "";
@@ -1877,18 +1877,13 @@ namespace PridaNix.ViewModels
 
         private LogFilter BuildCurrentFilter()
         {
-            var tableF = (FilterTable ?? "").Trim();
-            var loginF = (FilterLogin ?? "").Trim();
-
-            var filter = new LogFilter
+            return new LogFilter
             {
-                TableFilter = tableF,
-                LoginFilter = loginF,
+                TableFilter = (FilterTable ?? "").Trim(),
+                LoginFilter = (FilterLogin ?? "").Trim(),
                 SearchText = SearchText,
                 ExcludeSystemTransactions = true,
             };
-
-            return filter;
         }
 
         public void RefreshLicenseDisplay()
@@ -2324,11 +2319,11 @@ namespace PridaNix.ViewModels
         {
             MonitorFilterUseDuration = true;
             MonitorFilterDuration = "Last 1 Hour";
-            var now = System.DateTime.Now;
-            var startOfDay = now.AddHours(-1);
-            MonitorFilterStartTime = startOfDay.Date;
+            var now = DateTime.Now;
+            var oneHourAgo = now.AddHours(-1);
+            MonitorFilterStartTime = oneHourAgo.Date;
             MonitorFilterEndTime = now.Date;
-            MonitorFilterStartTimeText = startOfDay.ToString("h:mm tt");
+            MonitorFilterStartTimeText = oneHourAgo.ToString("h:mm tt");
             MonitorFilterEndTimeText = now.ToString("h:mm tt");
             MonitorFilterTable = "";
             MonitorFilterLogin = "";
