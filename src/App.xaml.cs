@@ -28,35 +28,35 @@ public partial class App : Application
 
         AppLogService.Info("Application starting.");
 
-        DispatcherUnhandledException += (s, ex) =>
+        DispatcherUnhandledException += (s, args) =>
         {
-            var inner = ex.Exception;
+            var inner = args.Exception;
             while (inner.InnerException != null) inner = inner.InnerException;
             AppLogService.Error("Unhandled UI exception", inner);
             MessageBox.Show(
                 $"Unexpected error:\n\n{inner.GetType().Name}: {inner.Message}\n\n{inner.StackTrace}",
                 "LorneVan SQL Server Log Reader — Error",
                 MessageBoxButton.OK, MessageBoxImage.Error);
-            ex.Handled = true;
+            args.Handled = true;
         };
 
-        TaskScheduler.UnobservedTaskException += (s, ex) =>
+        TaskScheduler.UnobservedTaskException += (s, args) =>
         {
-            ex.SetObserved();
+            args.SetObserved();
         };
 
-        // 1) Startup flow: terms/license BEFORE MainWindow.
+        // Startup flow: terms/license BEFORE MainWindow.
         // Block window-level auto-close while terms/license are evaluated.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
-        var author = UserSettingsService.Load();
-        if (author.TermsAcceptedVersion != CurrentTermsVersion)
+        var settings = UserSettingsService.Load();
+        if (settings.TermsAcceptedVersion != CurrentTermsVersion)
         {
             var terms = new TermsDialog();
             var accepted = terms.ShowDialog() == true && terms.Accepted;
             if (!accepted) { Shutdown(); return; }
-            author.TermsAcceptedVersion = CurrentTermsVersion;
-            UserSettingsService.Save(author);
+            settings.TermsAcceptedVersion = CurrentTermsVersion;
+            UserSettingsService.Save(settings);
         }
 
         // Load the user's last UI theme before the license dialog and the main window are shown.
@@ -74,7 +74,7 @@ public partial class App : Application
         // Background auto-update check; runs after the license/terms gates.
         UpdateService.StartBackgroundCheck("pridanix", "PridaNix", "stable");
 
-        // 2) Only now create the MainViewModel and show the MainWindow.
+        // Only now create the MainViewModel and show the MainWindow.
         var vm = new MainViewModel();
 
         if (!string.IsNullOrEmpty(ArgServer) && !vm.IsConnected)
@@ -100,9 +100,9 @@ public partial class App : Application
     {
         for (int i = 0; i < args.Length; i++)
         {
-            var a = args[i].TrimStart('-', '/').ToUpperInvariant();
+            var option = args[i].TrimStart('-', '/').ToUpperInvariant();
             var next = i + 1 < args.Length ? args[i + 1] : null;
-            switch (a)
+            switch (option)
             {
                 case "SERVER" or "S":   ArgServer = next; i++; break;
                 case "USER" or "U":    ArgLogin = next; ArgWindowsAuth = false; i++; break;

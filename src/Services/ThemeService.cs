@@ -277,8 +277,7 @@ public static class ThemeService
             System.Windows.Threading.DispatcherPriority.Loaded,
             new Action(() =>
             {
-                var seen2 = new HashSet<DependencyObject>();
-                RefreshSubtree(window, seen2);
+                RefreshSubtree(window, new HashSet<DependencyObject>());
             }));
     }
 

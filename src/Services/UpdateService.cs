@@ -161,10 +161,9 @@ namespace PridaNix.Services
             message.AppendLine();
             message.AppendLine("Open the download page now?");
 
-            var buttons = MessageBoxButton.YesNo;
             var image = isRequired ? MessageBoxImage.Warning : MessageBoxImage.Information;
 
-            var result = MessageBox.Show(message.ToString(), title, buttons, image);
+            var result = MessageBox.Show(message.ToString(), title, MessageBoxButton.YesNo, image);
             if (result == MessageBoxResult.Yes)
             {
                 if (!string.IsNullOrWhiteSpace(update.PackageUrl))
@@ -198,8 +197,8 @@ namespace PridaNix.Services
 
         private static string GetCurrentVersion()
         {
-            var assembly = System.Reflection.Assembly.GetEntryAssembly() ?? System.Reflection.Assembly.GetExecutingAssembly();
-            var infoVersion = assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+            var assembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
+            var infoVersion = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
 
             if (!string.IsNullOrWhiteSpace(infoVersion))
             {
