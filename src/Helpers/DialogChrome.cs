@@ -37,7 +37,7 @@ namespace PridaNix.Helpers
         private sealed class DimState
         {
             public int Count;
-            public double Original = 1;
+            public double OriginalOpacity = 1;
             public DimAdorner? Scrim;
         }
 
@@ -157,8 +157,8 @@ namespace PridaNix.Helpers
 
             // A window whose Content is already OUR bordered card was chromed
             // by an earlier pass; leave it alone (guards re-entrant hooks).
-            if (e.NewValue is Border provider
-                && provider.Tag is string tag
+            if (e.NewValue is Border card
+                && card.Tag is string tag
                 && tag == "DialogCard")
             {
                 return;
@@ -516,7 +516,7 @@ namespace PridaNix.Helpers
 
             if (!States.TryGetValue(owner, out var state))
             {
-                state = new DimState { Original = owner.Opacity };
+                state = new DimState { OriginalOpacity = owner.Opacity };
                 States[owner] = state;
             }
 
@@ -589,7 +589,7 @@ namespace PridaNix.Helpers
             }
             else
             {
-                owner.Opacity = state.Original;
+                owner.Opacity = state.OriginalOpacity;
             }
 
             States.Remove(owner);

@@ -188,17 +188,17 @@ public static class SqlHighlight
         rtb.Document = doc;
     }
 
-    private static Brush ColorFor(TT t, bool dark) => t switch
+    private static Brush ColorFor(TokenType t, bool dark) => t switch
     {
-        TT.Keyword    => dark ? FgKeyword    : FgKeywordL,
-        TT.DataType   => dark ? FgDataType   : FgDataTypeL,
-        TT.Function   => dark ? FgFunction   : FgFunctionL,
-        TT.String     => dark ? FgString     : FgStringL,
-        TT.Comment    => dark ? FgComment    : FgCommentL,
-        TT.Number     => dark ? FgNumber     : FgNumberL,
-        TT.Identifier => dark ? FgIdentifier : FgIdentifierL,
-        TT.SysVar     => dark ? FgSysVar     : FgSysVarL,
-        _             => dark ? FgDefault    : FgDefaultL,
+        TokenType.Keyword    => dark ? FgKeyword    : FgKeywordL,
+        TokenType.DataType   => dark ? FgDataType   : FgDataTypeL,
+        TokenType.Function   => dark ? FgFunction   : FgFunctionL,
+        TokenType.String     => dark ? FgString     : FgStringL,
+        TokenType.Comment    => dark ? FgComment    : FgCommentL,
+        TokenType.Number     => dark ? FgNumber     : FgNumberL,
+        TokenType.Identifier => dark ? FgIdentifier : FgIdentifierL,
+        TokenType.SysVar     => dark ? FgSysVar     : FgSysVarL,
+        _                    => dark ? FgDefault    : FgDefaultL,
     };
 
     // ── Keyword / type / function sets ────────────────────────────────────
@@ -243,7 +243,7 @@ public static class SqlHighlight
         "ERROR_NUMBER","ERROR_MESSAGE","ERROR_STATE","ERROR_SEVERITY","IIF","CHOOSE","XACT_STATE"
     };
 
-    private enum TT { Default, Keyword, DataType, Function, String, Comment, Number, Identifier, SysVar }
+    private enum TokenType { Default, Keyword, DataType, Function, String, Comment, Number, Identifier, SysVar }
 
     private static readonly Regex Rx = new(
         @"(--[^\r\n]*)|(\/\*[\s\S]*?\*\/)|(N?'(?:''|[^'])*')|(\[[^\]]*\]|""[^""]*"")|([-+*\/=<>!&|^~%]+)|(\b\d+(?:\.\d+)?(?:[eE][+-]?\d+)?\b)|([a-zA-Z_@#][a-zA-Z0-9_@#$]*)|(\r\n|\r|\n)|([ \t]+)|(.)",
@@ -251,24 +251,24 @@ public static class SqlHighlight
 
     private static readonly FontFamily Consolas = new("Consolas");
 
-    private static IEnumerable<(TT type, string text)> Tokenize(string sql)
+    private static IEnumerable<(TokenType type, string text)> Tokenize(string sql)
     {
         foreach (Match m in Rx.Matches(sql))
         {
             string v = m.Value;
-            if (m.Groups[1].Success || m.Groups[2].Success) { yield return (TT.Comment, v); continue; }
-            if (m.Groups[3].Success) { yield return (TT.String, v); continue; }
-            if (m.Groups[4].Success) { yield return (TT.Identifier, v); continue; }
-            if (m.Groups[6].Success) { yield return (TT.Number, v); continue; }
+            if (m.Groups[1].Success || m.Groups[2].Success) { yield return (TokenType.Comment, v); continue; }
+            if (m.Groups[3].Success) { yield return (TokenType.String, v); continue; }
+            if (m.Groups[4].Success) { yield return (TokenType.Identifier, v); continue; }
+            if (m.Groups[6].Success) { yield return (TokenType.Number, v); continue; }
             if (m.Groups[7].Success)
             {
-                if (v.StartsWith("@@") || v.StartsWith("#")) { yield return (TT.SysVar, v); continue; }
-                if (Keywords.Contains(v))     { yield return (TT.Keyword, v); continue; }
-                if (DataTypes.Contains(v))    { yield return (TT.DataType, v); continue; }
-                if (Functions.Contains(v))    { yield return (TT.Function, v); continue; }
-                yield return (TT.Default, v); continue;
+                if (v.StartsWith("@@") || v.StartsWith("#")) { yield return (TokenType.SysVar, v); continue; }
+                if (Keywords.Contains(v))     { yield return (TokenType.Keyword, v); continue; }
+                if (DataTypes.Contains(v))    { yield return (TokenType.DataType, v); continue; }
+                if (Functions.Contains(v))    { yield return (TokenType.Function, v); continue; }
+                yield return (TokenType.Default, v); continue;
             }
-            yield return (TT.Default, v);
+            yield return (TokenType.Default, v);
         }
     }
 }

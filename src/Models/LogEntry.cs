@@ -138,7 +138,7 @@ namespace PridaNix.Models
                 if (!IsDml) return false;
                 var ctx = (Context ?? "").Trim();
                 if (ctx.Length == 0) return true;
-                return Ctx(ctx, "LCX_HEAP") || Ctx(ctx, "LCX_CLUSTERED") || Ctx(ctx, "LCX_MARK_AS_GHOST");
+                return ContextIs(ctx, "LCX_HEAP") || ContextIs(ctx, "LCX_CLUSTERED") || ContextIs(ctx, "LCX_MARK_AS_GHOST");
             }
         }
 
@@ -147,9 +147,9 @@ namespace PridaNix.Models
             get
             {
                 var ctx = (Context ?? "").Trim();
-                return Ctx(ctx, "LCX_SCHEMA_VERSION")
-                       || Ctx(ctx, "LCX_SYSTEM_TABLE")
-                       || Ctx(ctx, "LCX_METADATA");
+                return ContextIs(ctx, "LCX_SCHEMA_VERSION")
+                       || ContextIs(ctx, "LCX_SYSTEM_TABLE")
+                       || ContextIs(ctx, "LCX_METADATA");
             }
         }
 
@@ -161,8 +161,8 @@ namespace PridaNix.Models
                 var ctx = (Context ?? "").Trim();
                 return ctx.Contains("INDEX_LEAF", StringComparison.OrdinalIgnoreCase)
                        || ctx.Contains("INDEX_INTERIOR", StringComparison.OrdinalIgnoreCase)
-                       || Ctx(ctx, "LCX_NONCLUSTERED")
-                       || Ctx(ctx, "LCX_NON_CLUSTERED");
+                       || ContextIs(ctx, "LCX_NONCLUSTERED")
+                       || ContextIs(ctx, "LCX_NON_CLUSTERED");
             }
         }
 
@@ -171,12 +171,12 @@ namespace PridaNix.Models
             get
             {
                 var ctx = (Context ?? "").Trim();
-                return Ctx(ctx, "LCX_PFS")
-                       || Ctx(ctx, "LCX_IAM")
-                       || Ctx(ctx, "LCX_GAM")
-                       || Ctx(ctx, "LCX_SGAM")
-                       || Ctx(ctx, "LCX_DIFF_MAP")
-                       || Ctx(ctx, "LCX_ML_MAP");
+                return ContextIs(ctx, "LCX_PFS")
+                       || ContextIs(ctx, "LCX_IAM")
+                       || ContextIs(ctx, "LCX_GAM")
+                       || ContextIs(ctx, "LCX_SGAM")
+                       || ContextIs(ctx, "LCX_DIFF_MAP")
+                       || ContextIs(ctx, "LCX_ML_MAP");
             }
         }
 
@@ -184,7 +184,7 @@ namespace PridaNix.Models
 
         public bool IsRecoverableDml => IsUserRowDml;
 
-        private static bool Ctx(string ctx, string expected)
+        private static bool ContextIs(string ctx, string expected)
             => ctx.Equals(expected, StringComparison.OrdinalIgnoreCase);
 
         public bool IsDroppedTable =>
